@@ -167,6 +167,7 @@ namespace LV8540
             if (bInit)
             {
                 RS232.Close();
+                bInit = false;
             }
         }
 
