@@ -350,9 +350,11 @@ namespace LV8540
             else
             {
                 bool exite = false;
-                // After the first characters arrive, this loop ends only once a CR has been
-                // received. Anything received after the CR stays in the returned string.
-                while (exite == false)          //Carriage return (CR) finishes the message)
+                // After the first characters arrive, this loop ends once a CR has been received,
+                // or gives up with the same bound. Anything received after the CR stays in the
+                // returned string.
+                iLoop = 0;
+                while (exite == false && iLoop <= 50000)          //Carriage return (CR) finishes the message)
                 {
                     
                     for (int i = 0; i < strReturn.Length; i++)
@@ -363,10 +365,15 @@ namespace LV8540
                     if (!exite)
                     {
                         strReturn += RS232.ReadExisting();
+                        iLoop++;
                     }
                 }
     
-               
+                if (!exite)
+                {
+                    //error handling: a reply without CR counts as no reply
+                    return "";
+                }
             }
 
             return strReturn;

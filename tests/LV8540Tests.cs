@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 
@@ -142,6 +143,13 @@ namespace LV8540Tests
             Assert.Equal(12.34, lv8540.Get_OutputCurrent(), 6);
             Assert.Equal(23, drive.Received["70"]);
 
+            // A reply that never ends in CR counts as no reply.
+            drive.NoCarriageReturn = true;
+            Task<int> task = Task.Run(() => lv8540.Get_Speed());
+            Assert.True(task.Wait(10000));
+            Assert.Equal(-9999, task.Result);
+
+            drive.NoCarriageReturn = false;
             drive.Silent = true;
             Assert.Equal(-9999, lv8540.Get_Speed());
         }

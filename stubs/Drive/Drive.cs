@@ -40,10 +40,12 @@ namespace Stubs
         public Dictionary<string, string> Settings = new Dictionary<string, string>();
         // Frames received, by code.
         public Dictionary<string, int> Received = new Dictionary<string, int>();
-        // Error paths: NAK the next N frames, spoil the next N read checksums, or answer nothing.
+        // Error paths: NAK the next N frames, spoil the next N read checksums, answer nothing, or
+        // leave the CR off each reply.
         public int NakCount;
         public int BadChecksumCount;
         public bool Silent;
+        public bool NoCarriageReturn;
         public bool Verbose;
 
         private int nMaster;
@@ -86,6 +88,10 @@ namespace Stubs
                     tcgetattr(nSlave, termios);
                     cfsetspeed(termios, 13);
                     tcsetattr(nSlave, 0, termios);
+                    if (NoCarriageReturn)
+                    {
+                        strReply = strReply.TrimEnd('\r');
+                    }
                     if (strReply != "")
                     {
                         byte[] reply = Encoding.Latin1.GetBytes(strReply);
