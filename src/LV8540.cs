@@ -330,7 +330,7 @@ namespace LV8540
         private string ReadCommPort()
         {
             string strReturn = "";
-            double iLoop = 0;
+            int iLoop = 0;
 
             strReturn += RS232.ReadExisting();  //ReadExisting
 
@@ -349,27 +349,27 @@ namespace LV8540
             }
             else
             {
-                bool exite = false;
+                bool bCrReceived = false;
                 // After the first characters arrive, this loop ends once a CR has been received,
                 // or gives up with the same bound. Anything received after the CR stays in the
                 // returned string.
                 iLoop = 0;
-                while (exite == false && iLoop <= 50000)          //Carriage return (CR) finishes the message)
+                while (bCrReceived == false && iLoop <= 50000)          //Carriage return (CR) finishes the message)
                 {
                     
                     for (int i = 0; i < strReturn.Length; i++)
                     {
                         if (strReturn[i] == '\r')
-                            exite = true;
+                            bCrReceived = true;
                     }
-                    if (!exite)
+                    if (!bCrReceived)
                     {
                         strReturn += RS232.ReadExisting();
                         iLoop++;
                     }
                 }
     
-                if (!exite)
+                if (!bCrReceived)
                 {
                     //error handling: a reply without CR counts as no reply
                     return "";
