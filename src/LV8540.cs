@@ -446,11 +446,11 @@ namespace LV8540
                 strCheck = strCheck.Substring(strCheck.Length - 2, 2);
 
                 // Récupération du checksum de la réponse
-                string strTemp = strReturn.Substring(strReturn.Length - 3, 2);
+                string strReplyChecksum = strReturn.Substring(strReturn.Length - 3, 2);
 
                 // The value is the hex text after the first three characters, without the last
                 // four. int.Parse throws on non-hex text, and that exception is not caught here.
-                if (strCheck == strTemp)      // Checksum de la réponse vérifiée 
+                if (strCheck == strReplyChecksum)      // Checksum de la réponse vérifiée 
                 {
                     // Récupération de la valeur de la réponse
                     string strResult = strReturn.Substring(3, strReturn.Length - 7);
