@@ -456,7 +456,7 @@ namespace LV8540
                     string strResult = strReturn.Substring(3, strReturn.Length - 7);
 
                     //Conversion de string en int en Hex .
-                    nResultat = int.Parse(strResult, System.Globalization.NumberStyles.HexNumber);
+                    nResultat = int.Parse(strResult, NumberStyles.HexNumber);
                     break;
                 }
 
