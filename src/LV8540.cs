@@ -187,16 +187,12 @@ namespace LV8540
         public int Set_SpeedMode()
         {
             int nResultat;
-            int nReadValue;
 
-            nReadValue = WriteValue(CompleteMsg("FA", "00"));
-            nResultat = nReadValue;
+            nResultat = WriteValue(CompleteMsg("FA", "00"));
             // "96" is the code the torque setters write. 0x0FA0 is raw 4000, which is 48.72 N·m by
             // the metric factor.
-            nReadValue = WriteValue(CompleteMsg("96", "0FA0"));
-            nResultat = nResultat + nReadValue;
-            nReadValue = WriteValue(CompleteMsg("83", "0000"));
-            nResultat = nResultat + nReadValue;
+            nResultat = nResultat + WriteValue(CompleteMsg("96", "0FA0"));
+            nResultat = nResultat + WriteValue(CompleteMsg("83", "0000"));
 
             // Each step returns 0 or -9999, so the sum is 0 only if every step succeeded. The
             // later steps still run after a failure.
@@ -234,20 +230,14 @@ namespace LV8540
         public int Set_TorqueMode()
         {
             int nResultat;
-            int nReadValue;
 
             // The drive is stopped before the mode switch. The speed and torque setpoints are then
             // zeroed, so Start_Torque begins from zero.
-            nReadValue = Stop_TorqueMode();
-            nResultat = nReadValue;
-            nReadValue = WriteValue(CompleteMsg("83", "0001"));
-            nResultat = nResultat + nReadValue;
-            nReadValue = WriteValue(CompleteMsg("82", "0000"));
-            nResultat = nResultat + nReadValue;
-            nReadValue = Set_Speed(0);
-            nResultat = nResultat + nReadValue;
-            nReadValue = Set_TorqueMetric(0);
-            nResultat = nResultat + nReadValue;
+            nResultat = Stop_TorqueMode();
+            nResultat = nResultat + WriteValue(CompleteMsg("83", "0001"));
+            nResultat = nResultat + WriteValue(CompleteMsg("82", "0000"));
+            nResultat = nResultat + Set_Speed(0);
+            nResultat = nResultat + Set_TorqueMetric(0);
 
             return nResultat;
         }
