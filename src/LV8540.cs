@@ -287,7 +287,7 @@ namespace LV8540
 
             // Frame layout: ENQ, station "00", two-character function code, one wait-time digit,
             // then the value. CRLF follows the checksum.
-            string strTrame = (char)(0x05) + string.Format("00", nStation) + strFunction + Convert.ToString(nWaitingTime) + strValue;     //ENQ au début
+            string strTrame = (char)(0x05) + string.Format("{0:00}", nStation) + strFunction + Convert.ToString(nWaitingTime) + strValue;     //ENQ au début
 
             //*******************Ajoute le checksum******************
 
